@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using APIUpdater.Framework.Log;
-using APIUpdater.Framework.Uncs;
 
 namespace APIUpdater.NonObsoleteApiUpdaterDetector
 {

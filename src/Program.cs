@@ -1,6 +1,5 @@
 using APIUpdater.Framework.Log;
 using APIUpdater.Framework.Util;
-using APIUpdater.Model;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using System;
@@ -159,8 +158,8 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
                         var typeFound = FindTypeWithChangedNamespaceFor(info, extraInfo);
                         if (typeFound != null)
                         {
-                            processedAssemblies.TryAdd(assemblyId, null);
-                            errorsToReport.Add(info.errorId);
+                            if (processedAssemblies.TryAdd(assemblyId, null))
+                                errorsToReport.Add(info.errorId);
                         }
                     }
                 });

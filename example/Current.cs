@@ -1,0 +1,6 @@
+using Engine.Audio;
+
+class Current
+{
+	Mixer mixer;
+}

@@ -1,0 +1,7 @@
+using Engine;
+
+class Example
+{
+	Mixer mixer;
+	Engine.Tools.Gizmo gizmo;
+}
