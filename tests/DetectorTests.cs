@@ -10,6 +10,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector.Tests
 {
 	public class DetectorTests : IDisposable
 	{
+		static readonly string Detector = Setting("Detector");
 		static readonly string Stubs = Setting("Stubs");
 		static readonly string CoreFolder = Path.Combine(Stubs, "Core", "bin");
 		static readonly string Core = Path.Combine(CoreFolder, "Engine.Core.dll");
@@ -44,7 +45,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector.Tests
 		/// <summary>Runs the detector as its caller does and gives "exit code: sorted printed lines".</summary>
 		string Run(params string[] args)
 		{
-			var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Setting("Detector") }.Concat(args).Select(a => $"\"{a}\"")))
+			var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Detector }.Concat(args).Select(a => $"\"{a}\"")))
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
