@@ -29,6 +29,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 			ParseSearchPaths(lines, out index);
 			// The resolver must be hooked up before any library is loaded, because reflection-only
 			// loads resolve dependencies only through this event.
+			AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= ResolveAssembly;
 			AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += ResolveAssembly;
 			var typesWithMovedFromAttr = await ParseTypesWithMovedFromAttributeAsync(lines, index);
 			return new TypesWithMovedFromAttribute(typesWithMovedFromAttr);
@@ -129,7 +130,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 		private static Assembly ResolveAssembly(object sender, ResolveEventArgs eventArgs)
 		{
 			var assemblyName = new AssemblyName(eventArgs.Name);
-			var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
+			var loadedAssemblies = AppDomain.CurrentDomain.ReflectionOnlyGetAssemblies();
 
 			// This throws if two loaded assemblies share the simple name.
 			var alreadyLoadedAssembly = loadedAssemblies.SingleOrDefault(assembly => assembly.GetName().Name == assemblyName.Name);
@@ -147,7 +148,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 				if (File.Exists(assemblyPath))
 				{
 					logger.Log(LogLevel.Info, $"Resolve assembly '{eventArgs.Name}' from {assemblyPath}");
-					var assembly = Assembly.LoadFrom(assemblyPath);
+					var assembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
 					return assembly;
 				}
 			}

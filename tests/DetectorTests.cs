@@ -87,6 +87,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector.Tests
 			Assert.Equal("0: 1 3", Detect(candidates, MovedTypes(CoreFolder, Extra + ":0", Core + ":0")));
 			Assert.Equal("0: 2", Detect(candidates, MovedTypes(null, Core + ":1", "Engine.Input.Pad")));
 			Assert.DoesNotContain("3", Detect(candidates, MovedTypes(null, Extra + ":0")).Split(' '));
+			Assert.Equal("0: 3", Detect(candidates, MovedTypes(Path.Combine(CoreFolder, "ref"), Extra + ":0")));
 		}
 
 		[Fact]
