@@ -45,7 +45,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 
             try
             {
-                logger.Log(LogLevel.Info, $"{DateTime.Now} : Starting {System.Environment.GetCommandLineArgs()[0]}");
+                logger.Log(LogLevel.Info, $"{DateTime.Now} : Starting {Environment.GetCommandLineArgs()[0]}");
 
                 if (!File.Exists(candidatesFilePath))
                 {
@@ -85,7 +85,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
                 // Candidates are grouped by file so each file is parsed only once. The first
                 // candidate's preprocessor symbols and references are used for the whole group.
                 var groupedBySource = responseFile.Candidates.GroupBy(c => c.fullPath);
-                System.Threading.Tasks.Parallel.ForEach(groupedBySource, (g) =>
+                Parallel.ForEach(groupedBySource, (g) =>
                 {
                     var source = g.Key;
                     var symbols = g.First().symbols;
@@ -120,7 +120,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 
                 sw.Restart();
 
-                System.Threading.Tasks.Parallel.ForEach(toBeChecked, (candidate) =>
+                Parallel.ForEach(toBeChecked, (candidate) =>
                 {
                     long assemblyId = long.Parse(candidate.assemblyId);
 
