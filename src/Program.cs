@@ -36,8 +36,8 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
             long launchTime = long.Parse(args[3]);
 
             var logFileMode = LogFileModeFor(logFilePath);
-            var logWritter = new StreamWriter(File.Open(logFilePath, logFileMode));
-            var logger = Utils.LoggerWithLogLevelFromEnvironmentVarFor("api-updater (non-obsolete-error-filter)", LogLevel.Info, (logLevel, p) => new TextWriterLogger(logWritter, logLevel, p));
+            var logWriter = new StreamWriter(File.Open(logFilePath, logFileMode));
+            var logger = Utils.LoggerWithLogLevelFromEnvironmentVarFor("api-updater (non-obsolete-error-filter)", LogLevel.Info, (logLevel, p) => new TextWriterLogger(logWriter, logLevel, p));
 
             // A value of -1 in the timing log means that step was never reached, for example after
             // an early return or an exception.
@@ -192,7 +192,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 
                 // The writer is flushed here because it is never disposed. Without this, buffered
                 // log lines could be lost on exit.
-                logWritter.Flush();
+                logWriter.Flush();
             }
 
             return (int)ExitCode.Success;
@@ -232,13 +232,13 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
         /// "A.B". A type found under its current namespace means nothing moved, so null is returned
         /// at once. A match on the namespace recorded in its MovedFrom attribute returns that type.
         /// </summary>
-        private static Type FindTypeWithChangedNamespaceFor(NonObsoleteErrorInfo item, TypesWithMovedFromAttribute info)
+        private static Type FindTypeWithChangedNamespaceFor(NonObsoleteErrorInfo errorInfo, TypesWithMovedFromAttribute movedTypes)
         {
-            foreach (var nsInScope in item.namespacesInScope)
+            foreach (var nsInScope in errorInfo.namespacesInScope)
             {
-                foreach (var identifier in item.identifiers)
+                foreach (var identifier in errorInfo.identifiers)
                 {
-                    foreach (var type in info.Types)
+                    foreach (var type in movedTypes.Types)
                     {
                         var fullIdParsed = nsInScope;
 
@@ -250,7 +250,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
                                 // Type are not changed.
                                 return null;
                             }
-                            else if (type.Name == part && MatchesOriginalNamespace(info.CustomAttributeDataFor(type), fullIdParsed))
+                            else if (type.Name == part && MatchesOriginalNamespace(movedTypes.CustomAttributeDataFor(type), fullIdParsed))
                             {
                                 return type;
                             }
