@@ -132,21 +132,18 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 
                     // The line and column are converted to zero-based values before being passed
                     // to the walker.
-                    int errorSpanStart = candidate.line - 1;
-                    int errorLength = candidate.column - 1;
-                    string errorValue = candidate.entityName;
+                    int errorLine = candidate.line - 1;
+                    int errorColumn = candidate.column - 1;
 
-                    var syntaxTree = syntaxTrees[candidate.fullPath];
-                    foreach (var tree in syntaxTree)
+                    foreach (var tree in syntaxTrees[candidate.fullPath])
                     {
                         // This is checked again on each tree because another parallel iteration
                         // may have marked the assembly in the meantime.
                         if (processedAssemblies.ContainsKey(assemblyId))
                             continue;
 
-                        var rootNode = tree.GetRoot();
-                        var typesWalker = new InvalidTypeOrNamespaceErrorTypeMapper(errorSpanStart, errorLength, errorValue);
-                        typesWalker.Visit(rootNode);
+                        var typesWalker = new InvalidTypeOrNamespaceErrorTypeMapper(errorLine, errorColumn, candidate.entityName);
+                        typesWalker.Visit(tree.GetRoot());
 
                         var info = new NonObsoleteErrorInfo
                         {
