@@ -18,8 +18,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 		/// </summary>
 		private static readonly ISet<string> searchPaths = new HashSet<string>();
 
-		private static IAPIUpdaterListener logger= Empty;
-		private static IAPIUpdaterListener Empty => null;
+		private static IAPIUpdaterListener logger;
 
 		internal static async Task<TypesWithMovedFromAttribute> ParseAsync(string filePath, IAPIUpdaterListener log)
 		{
