@@ -10,7 +10,7 @@ using APIUpdater.Framework.Log;
 
 namespace APIUpdater.NonObsoleteApiUpdaterDetector
 {
-	internal struct ExtraInfoParser
+	internal static class ExtraInfoParser
 	{
 		/// <summary>
 		/// This set is static, so paths added by one parse remain for later parses and for the
