@@ -60,7 +60,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 			while (current < lines.Length)
 			{
 				string assemblyPath;
-				var check = current;
+				var headerIndex = current;
 				int count;
 				ParseAssemblyPathAndTypeCount(lines[current], out assemblyPath, out count);
 
@@ -69,9 +69,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 				current += count + 1;
 				try
 				{
-					var listTask =
-						LoadTypesWithMovedFromAttributeAsync(assemblyPath, count, lines, check + 1);
-					var list = (await listTask).ToList();
+					var list = (await LoadTypesWithMovedFromAttributeAsync(assemblyPath, count, lines, headerIndex + 1)).ToList();
 					if (list.Count > 0) {
 						if (logger.WillLog(LogLevel.Info))
 							logger.Log (LogLevel.Info, $"Adding {Path.GetDirectoryName (assemblyPath)} to assembly search path.");
@@ -147,8 +145,7 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 				if (File.Exists(assemblyPath))
 				{
 					logger.Log(LogLevel.Info, $"Resolve assembly '{eventArgs.Name}' from {assemblyPath}");
-					var assembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
-					return assembly;
+					return Assembly.ReflectionOnlyLoadFrom(assemblyPath);
 				}
 			}
 			logger.Log(LogLevel.Info, $"Failed to resolve assembly '{eventArgs.Name}'");
