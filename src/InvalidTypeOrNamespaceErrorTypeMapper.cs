@@ -143,12 +143,12 @@ namespace APIUpdater.NonObsoleteApiUpdaterDetector
 					(@using.Alias != null && @using.Alias.Name.ToFullString() == _entityName));
 		}
 
-		private bool MatchesPosition(FileLinePositionSpan startLocation)
+		private bool MatchesPosition(FileLinePositionSpan lineSpan)
 		{
 			// The start is inclusive and the end exclusive. Only the start line is compared, so a
 			// span across several lines is matched by column alone.
-			return _column >= startLocation.StartLinePosition.Character &&
-				_column < startLocation.EndLinePosition.Character && startLocation.StartLinePosition.Line == _line;
+			return _column >= lineSpan.StartLinePosition.Character &&
+				_column < lineSpan.EndLinePosition.Character && lineSpan.StartLinePosition.Line == _line;
 		}
 
 		private void AddIdentifierPartsTakingAliasesIntoAccount(ref Identifier identifier, string name)
